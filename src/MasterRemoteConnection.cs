@@ -16,6 +16,12 @@ namespace MasterRemoteConnection
 		protected static int iType;
 		public static long Model = 0;
 
+		static MasterRemoteControl()
+		{
+			// Code page 1252 (DelDir, the licence command, GetFile's block header) needs this on .NET.
+			System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+		}
+
 		#region Wrapper methods
 
 		public static void Close()

@@ -57,6 +57,9 @@ namespace MasterRemoteConnection
         private const long REMOTE_ACK_FAILURE = -1;
         private const long REMOTE_ACK_SUCCESS = 0;
 
+        // Lock wait of the locked calls: as long as the SCPI adapter waits for a unit's answer.
+        private const int clTimeOutMilliSeconds = 30000;
+
         private const ushort CMD_MD = 260;
 
         private const ushort CMD_PUT = 262;
@@ -332,6 +335,10 @@ namespace MasterRemoteConnection
             // The all-ones address is the limited broadcast, so the discovery request reaches
             // every unit on the local segment without knowing any address.
             System.Net.IPAddress AddressFromInt = new System.Net.IPAddress(0xFFFFFFFF);
+            // The setting MASTERREMOTE_SEARCH_ADDRESS, where set, sends the request there instead.
+            string searchAddress = Environment.GetEnvironmentVariable("MASTERREMOTE_SEARCH_ADDRESS");
+            if (!String.IsNullOrEmpty(searchAddress))
+                AddressFromInt = System.Net.IPAddress.Parse(searchAddress);
 
             // The request is sent with a trailing NUL so the unit reads it as a C string; replies
             // are expected on port 10778, not on the port the request went to.
