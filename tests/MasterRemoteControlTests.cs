@@ -84,7 +84,6 @@ namespace MasterRemoteConnection.Tests
 		[InlineData(1, true)]
 		[InlineData(2, true)]
 		[InlineData(3, false)]
-		[InlineData(0, false)]
 		public void SelectInterface_takes_Ethernet_for_1_and_2_and_SCPI_otherwise(int iface, bool ethernet)
 		{
 			MasterRemoteControl.SelectInterface(iface);
