@@ -272,10 +272,10 @@ namespace MasterRemoteConnection
             if (bConnected)
             {
                 rwlock.AcquireWriterLock(clTimeOutMilliSeconds);
-                byte[] bArray = System.Text.Encoding.GetEncoding(1252).GetBytes(targetFile);
-                // The length counts one byte past the string so the unit sees a terminator; the
-                // buffer itself holds only the encoded characters.
-                result = RemoteSendCmdBuf(268, bArray, targetFile.Length + 1);
+                // The buffer holds the encoded characters and their terminator, so the unit sees a
+                // C string and the length stays within the array.
+                byte[] bArray = System.Text.Encoding.GetEncoding(1252).GetBytes(targetFile + "\0");
+                result = RemoteSendCmdBuf(268, bArray, bArray.Length);
                 while (RemotePollCmdAck(ref aCmd) == MASTERREMOTE_NONE) ;
                 rwlock.ReleaseWriterLock();
             }
@@ -372,8 +372,8 @@ namespace MasterRemoteConnection
                 received = 0;
                 try
                 {
-                    System.Net.Sockets.UdpClient respUdpClient = new System.Net.Sockets.UdpClient();
                     received = udpServer.ReceiveFrom(data, 256, 0, ref Remote);
+                    System.Net.Sockets.UdpClient respUdpClient = new System.Net.Sockets.UdpClient();
                     string rem = Remote.ToString();
                     // The sender's endpoint string is "address:port"; everything before the first
                     // colon is parsed back as the address the ACK is sent to.
@@ -390,16 +390,12 @@ namespace MasterRemoteConnection
                         break;
                 }
 
-                // Only the received bytes are copied, so stale characters from a longer earlier
-                // reply stay in the buffer past this length and may end up in the last split
-                // field.
                 for (int i = 0; i < received; i++)
                 {
                     cdata[i] = Convert.ToChar(data[i]);
                 }
-                // The string spans the whole 256-char buffer, including trailing NULs, so the last
-                // split field carries them.
-                incoming = new string(cdata);
+                // Only this reply's characters, not what a longer earlier reply left in the buffer.
+                incoming = new string(cdata, 0, received);
 
                 //Search through the item if it is an E-Net, then the item will be returned
                 results = incoming.Split(arrCharArg, 10);
@@ -417,9 +413,7 @@ namespace MasterRemoteConnection
                         desc = ip;
                     }
 
-                    // The list is never sorted, so this lookup is not a dependable duplicate check
-                    // and the same unit can appear twice.
-                    if (sout.BinarySearch(desc) < 0)
+                    if (!sout.Contains(desc))
                     {
                         sout.Add(desc);
                     }
@@ -610,7 +604,12 @@ namespace MasterRemoteConnection
 
                 return result;
             }
-            catch { }
+            catch
+            {
+                // A reply that cannot be copied still gives the lock back to the other callers.
+                if (rwlock.IsWriterLockHeld)
+                    rwlock.ReleaseWriterLock();
+            }
             return "0";
         }
 
@@ -792,7 +791,8 @@ namespace MasterRemoteConnection
 
             } while ((iErrorCode == 0) && (nTimeOutCnt > 0));
 
-            if (nTimeOutCnt <= 0)
+            // Timed out only when the last poll found no acknowledgement either.
+            if (iErrorCode == 0)
             {
                 return (REMOTE_ACK_FAILURE);
             }

@@ -127,7 +127,7 @@ namespace MasterRemoteConnection
 				try {
 					byte[] bParam = new byte[iLength + 1];
 					bParam = bArray;
-					strToUnit = System.Text.Encoding.ASCII.GetString(bParam);
+					strToUnit = System.Text.Encoding.ASCII.GetString(bParam, 0, iLength);
 					cmdString = "LEGacy? 2, " + cmd.ToString() + ", " + strToUnit;
 					cmdString = mbSession.Query(cmdString);
 				} catch (NationalInstruments.VisaNS.VisaException) {
@@ -174,7 +174,12 @@ namespace MasterRemoteConnection
 		{
 			// The file is sent in blocks of up to 8192 bytes. Each block carries the total length
 			// and its offset, so the unit can place it, and a retry re-sends the same offset.
-			FileStream fStrm = new FileStream(hostFile, FileMode.Open);
+			FileStream fStrm;
+			try {
+				fStrm = new FileStream(hostFile, FileMode.Open);
+			} catch (System.Exception) {
+				return -1;
+			}
 			int dataLen = (int)fStrm.Length;
 
 			int bytesLeft = dataLen;
@@ -373,8 +378,12 @@ namespace MasterRemoteConnection
 				bRemoteIndicator = bRemInd;
 				if (bRemoteIndicator) {
 					int result = MasterRemoteControl.Command(25, 1);
-					if (result < 0)
+					if (result < 0) {
+						// Remote mode was not entered, so Close only drops the session.
+						bRemoteIndicator = false;
+						Close();
 						throw new Exception("Enter Remote Command Failed");
+					}
 				}
 			} catch (Exception) {
 				return -1;
@@ -398,6 +407,7 @@ namespace MasterRemoteConnection
 				mbSession.Dispose();
 
 			bConnected = false;
+			bRemoteIndicator = false;
 			mbSession = null;
 		}
 
@@ -419,6 +429,7 @@ namespace MasterRemoteConnection
 				targetFile = "vxWorks.bin";
 			}
 			hostFile = filename;
+			iPercent = 0;
 			try {
 				// Cleared so that the loop below waits until the worker thread's Connect sets it
 				// again. The return value means only that the connection is open, not that the
@@ -477,8 +488,7 @@ namespace MasterRemoteConnection
 
 		public override long	CheckConnStatus()
 		{
-			// QueryToInt gives 0 on an unparsable reply, so a garbled answer still counts as
-			// connected.
+			// QueryToInt gives -1 when the query fails or its reply is no number.
 			return GetSerialNumber() >= 0 ? 0 : -1;
 		}
 
@@ -700,9 +710,10 @@ namespace MasterRemoteConnection
 				// and the next request asks for the bytes from offset iBlock onward.
 				byte[]		retBytes = mbSession.ReadByteArray(MaxBuffer);
 				iBlock = iByteBlock = GetByteCount(retBytes, ref iBlockLen);
-				// Clamps the declared length to the bytes actually received.
+				// Clamps the declared length to the bytes actually received, so the next request
+				// starts where this data ends.
 				if(iByteBlock+iBlockLen > retBytes.Length)
-					iByteBlock = retBytes.Length-iBlockLen;
+					iBlock = iByteBlock = retBytes.Length-iBlockLen;
 
 				if(iBlockLen <= 0 || iBlock == 0)
 					return -1;
@@ -714,6 +725,8 @@ namespace MasterRemoteConnection
 					Write("BASe:FILe:GET",RemoteFileName,iBlock.ToString() + "," + MaxBuffer.ToString());
 					retBytes = mbSession.ReadByteArray(MaxBuffer);
 					iByteBlock = GetByteCount(retBytes, ref iBlockLen);
+					if(iByteBlock+iBlockLen > retBytes.Length)
+						iByteBlock = retBytes.Length-iBlockLen;
 					Array.Resize(ref data, data.Length+iByteBlock);
 					Buffer.BlockCopy(retBytes, iBlockLen, data, (data.Length - iByteBlock), iByteBlock);
 					iBlock = iBlock + iByteBlock;
@@ -791,8 +804,7 @@ namespace MasterRemoteConnection
 		}
 
 		/// <summary>
-		/// A failure is returned as the exception's message text rather than thrown, so numeric
-		/// callers parse it to 0. When not connected, the result is empty.
+		/// A failure is not thrown: as when not connected, the result is empty.
 		/// </summary>
 		public string Query(string cmd)
 		{
@@ -805,8 +817,8 @@ namespace MasterRemoteConnection
 
 					if (mbSession != null)
 						response = mbSession.Query (cleanCmd);
-				} catch (Exception e) {
-					response = e.Message;
+				} catch (Exception) {
+					response = "";
 				}
 			}
 
@@ -825,14 +837,14 @@ namespace MasterRemoteConnection
 
 		/// <summary>
 		/// Reads an integer respons and converts to int.
-		/// Returns 0 if response could not be converted to int
+		/// Returns -1 if response could not be converted to int, as for a failed or unconnected query
 		/// </summary>
 		public int QueryToInt(string cmd)
 		{
 			int retVal;
 			string ret = this.Query(cmd);
-			// TryParse leaves 0 on failure, so 0 cannot be told apart from a real zero.
-			int.TryParse(ret, out retVal);
+			if (!int.TryParse(ret, out retVal))
+				retVal = -1;
 
 			return retVal;
 		}

@@ -31,7 +31,7 @@ namespace MasterRemoteConnection
 
     /// <summary>
     /// Ptr and xlData share offset 12, so a reply's data reads either as a number or as a pointer
-    /// to text or bytes; ISize overlaps both from offset 14.
+    /// to text or bytes; ISize, the size of the data Ptr points to, follows them at offset 20.
     /// </summary>
     [StructLayout(LayoutKind.Explicit, Pack = 1)]
     public struct tUsrEvt
@@ -50,7 +50,7 @@ namespace MasterRemoteConnection
         public Int64 xlData;    /**< data */
         [FieldOffset(12)]
         public IntPtr Ptr;    /**< data Ptr */
-        [FieldOffset(14)]
+        [FieldOffset(20)]
         public int ISize;    /**< data size */
     };
 }

@@ -115,8 +115,7 @@ namespace MasterRemoteConnection.Tests
 				Assert.Equal(7, MasterRemoteControl.GetCommandResponse(1, 2));
 			MasterRemoteControl.Disconnect();
 			Assert.False(MasterRemoteControl.Connected);
-			// The SCPI adapter takes an empty answer for a serial number of 0, so only Ethernet fails.
-			Assert.Equal(iface == 2 ? -1 : 0, MasterRemoteControl.CheckConnStatus());
+			Assert.Equal(-1, MasterRemoteControl.CheckConnStatus());
 		}
 
 		[Fact]
@@ -128,6 +127,7 @@ namespace MasterRemoteConnection.Tests
 			MasterRemoteControl.Close();
 			Assert.False(fixture.Unit.Remote);
 			Assert.False(MasterRemoteControl.Connected);
+			MasterRemoteControl.Disconnect();	// nothing left to leave
 		}
 
 		[Theory]
@@ -211,8 +211,8 @@ namespace MasterRemoteConnection.Tests
 		{
 			Open(iface);
 			string folder = "files" + iface;
-			// Larger than one GetFile reply (0x7FFFF) and than many FilePut blocks (8192).
-			byte[] content = RandomBytes(0x7FFFF + 5000);
+			// Larger than two GetFile reads (0x7FFFF): the unit declares more than each read holds.
+			byte[] content = RandomBytes(2 * 0x7FFFF + 5000);
 			string local = HostFile("big" + iface + ".bin", content), back = local + ".back";
 
 			Assert.Equal(0, MasterRemoteControl.MakeDir(folder));
@@ -245,6 +245,7 @@ namespace MasterRemoteConnection.Tests
 			Assert.Equal(-1, MasterRemoteControl.ChangeDirectory("../outside"));
 			Assert.Equal(-1, MasterRemoteControl.GetFile(local, "absent.bin"));
 			Assert.False(File.Exists(local));
+			Assert.Equal(-1, MasterRemoteControl.FilePut(local, "absent.bin"));
 			Assert.Equal(Absent(iface), MasterRemoteControl.FileExist("absent.bin"));
 		}
 

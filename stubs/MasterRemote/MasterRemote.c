@@ -44,6 +44,7 @@ typedef struct {
 		int64_t xlData;
 		void *Ptr;
 	};
+	int32_t ISize;
 } tUsrEvt;
 
 typedef struct {
@@ -255,9 +256,10 @@ int MasterRemotePollEvt(tUsrEvt *evt)
 		memset(evt, 0, sizeof *evt);
 		evt->usRequestType = f->head.req;
 		evt->usUsrEvtCode = f->head.cmd;
-		if (f->head.len)
+		if (f->head.len) {
 			evt->Ptr = event_data;
-		else
+			evt->ISize = (int32_t)f->head.len;
+		} else
 			evt->xlData = f->head.value;
 		free(f);
 		return 1;

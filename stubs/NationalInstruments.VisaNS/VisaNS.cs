@@ -116,7 +116,8 @@ namespace NationalInstruments.VisaNS
 		}
 
 		/// <summary>
-		/// Reads up to count bytes of the unit's next message; the rest waits for the next read.
+		/// Reads up to count bytes of the unit's next message; the rest waits for the next read,
+		/// unless a command is written first: like an IEEE 488.2 device, the unit then drops it.
 		/// </summary>
 		public byte[] ReadByteArray(int count)
 		{
@@ -142,6 +143,7 @@ namespace NationalInstruments.VisaNS
 
 		void Write(byte[] message)
 		{
+			unread = new byte[0];
 			try {
 				client.GetStream().Write(BitConverter.GetBytes(message.Length).Concat(message).ToArray());
 			} catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException) {

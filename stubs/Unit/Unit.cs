@@ -17,7 +17,6 @@ namespace MasterRemoteUnit
 	public class Unit : IDisposable
 	{
 		public const int ScpiPort = 5025, EnetPort = 10779, DiscoveryPort = 10777, DiscoveryReplyPort = 10778;
-		const int MaxBlock = 0x7FFFF;	// the largest BASe:FILe:GET reply, header included
 
 		// Identity values, by the legacy command number that reads them.
 		static readonly Dictionary<int, long> Identity = new Dictionary<int, long> {
@@ -110,6 +109,7 @@ namespace MasterRemoteUnit
 				} catch (Exception e) when (e is SocketException || e is ObjectDisposedException) {
 					return;
 				}
+				client.NoDelay = true;	// a reply's length and bytes are two writes
 				_ = Task.Run(() => {
 					using (client)
 						try {
@@ -220,12 +220,12 @@ namespace MasterRemoteUnit
 			case "BASE:FILE:PUT":	// "name",total,offset,#<digits><length><data>
 				string[] put = rest.Split(',', 3);
 				return Legacy(1, 262, long.Parse(put[1]), Text(name + "\0" + Block(put[2]))).Value == 0 ? "1" : "0";
-			case "BASE:FILE:GET":	// "name" or "name",offset,most
+			case "BASE:FILE:GET":	// "name" (the whole file) or "name",offset,most bytes
 				string[] get = rest.Split(',');
-				int most = get.Length > 1 ? int.Parse(get[1]) : MaxBlock;
+				int most = get.Length > 1 ? int.Parse(get[1]) : int.MaxValue;
 				byte[] data = Legacy(1, 261, 0, Text(name)).Data ?? new byte[0];
 				int offset = (int)Math.Min(get.Length > 1 ? long.Parse(get[0]) : 0, data.Length);
-				int length = Math.Min(data.Length - offset, most - 2 - most.ToString().Length);
+				int length = Math.Min(data.Length - offset, most);
 				return "#" + length.ToString().Length + length + Encoding.Latin1.GetString(data, offset, length);
 			case "BASE:FILE:DELETE":
 				Legacy(1, 259, 0, Text(name));
