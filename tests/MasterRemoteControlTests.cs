@@ -299,6 +299,7 @@ namespace MasterRemoteConnection.Tests
 			Assert.Equal(iface == 3 ? UnitFixture.Name : "", MasterRemoteControl.ScpiQuery("SENSe:BASe:UNITname?"));
 			Assert.Equal(iface == 3, fixture.Unit.Measuring);
 			MasterRemoteControl.StopMeas();
+			MasterRemoteControl.GetUnitName();	// answered after the stop, before the next test starts
 		}
 	}
 }
