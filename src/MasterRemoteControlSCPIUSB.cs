@@ -252,8 +252,8 @@ namespace MasterRemoteConnection
 		-------------------------------------------------------------------------*/
 		public override int FileDelete(string targetFile)
 		{
-			string cmd = "\"";
-			string	cmdString = "BASe:FILe:DELete " + cmd + targetFile + cmd;
+			string quote = "\"";
+			string	cmdString = "BASe:FILe:DELete " + quote + targetFile + quote;
 			try {
 				mbSession.Write(cmdString);
 			} catch (System.Exception) {
@@ -267,8 +267,8 @@ namespace MasterRemoteConnection
 		-------------------------------------------------------------------------*/
 		public override int MakeDir(string targetFile)
 		{
-			string cmd = "\"";
-			string	cmdString = "BASe:DIRectory:MAKe " + cmd + targetFile + cmd;
+			string quote = "\"";
+			string	cmdString = "BASe:DIRectory:MAKe " + quote + targetFile + quote;
 			try {
 				mbSession.Write(cmdString);
 			} catch (System.Exception) {
@@ -283,8 +283,8 @@ namespace MasterRemoteConnection
 		public override int FileExist(string targetFile)
 		{
 			int result = 0;
-			string cmd = "\"";
-			string	cmdString = "BASe:FILe:EXISt? " + cmd + targetFile + cmd;
+			string quote = "\"";
+			string	cmdString = "BASe:FILe:EXISt? " + quote + targetFile + quote;
 			byte[] cmdBuffer = new byte[cmdString.Length];
 			for (int i = 0; i < cmdString.Length; i++) {
 				cmdBuffer[i] = (byte)cmdString[i];
@@ -316,8 +316,8 @@ namespace MasterRemoteConnection
 		-------------------------------------------------------------------------*/
 		public override int DelDir(string targetFile)
 		{
-			string cmd = "\"";
-			string	cmdString = "BASe:DIRectory:DELete " + cmd + targetFile + cmd;
+			string quote = "\"";
+			string	cmdString = "BASe:DIRectory:DELete " + quote + targetFile + quote;
 			try {
 				mbSession.Write(cmdString);
 			} catch (System.Exception) {
