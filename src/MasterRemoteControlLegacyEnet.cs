@@ -138,7 +138,7 @@ namespace MasterRemoteConnection
         {
             rwlock.AcquireWriterLock(clTimeOutMilliSeconds);
             tUsrEvt pEvent;
-            int result = (int)(SendRemoteMessage(REQ_COMMAND, APP_CMD_STOP_MEAS, 14, MASTERREMOTE_NONE, 0, out pEvent, null));
+            int result = (int)(SendRemoteMessage(REQ_COMMAND, APP_CMD_STOP_MEAS, 14, MASTERREMOTE_NONE, APP_ID_NULL, out pEvent, null));
             rwlock.ReleaseWriterLock();
             return result;
         }
@@ -147,7 +147,7 @@ namespace MasterRemoteConnection
         {
             rwlock.AcquireWriterLock(clTimeOutMilliSeconds);
             tUsrEvt pEvent;
-            int result = (int)(SendRemoteMessage(REQ_COMMAND, APP_CMD_START_MEAS, 14, MASTERREMOTE_NONE, 0, out pEvent, null));
+            int result = (int)(SendRemoteMessage(REQ_COMMAND, APP_CMD_START_MEAS, 14, MASTERREMOTE_NONE, APP_ID_NULL, out pEvent, null));
             rwlock.ReleaseWriterLock();
             return result;
         }
@@ -314,7 +314,7 @@ namespace MasterRemoteConnection
                 rwlock.AcquireWriterLock(clTimeOutMilliSeconds);
 
                 tUsrEvt pEvent;
-                SendRemoteMessage(REQ_CHANGE_BASE_PARAM, EVT_CODE_PARAM, iSeconds, EVT_CODE_PARAM, 0, out pEvent, null);
+                SendRemoteMessage(REQ_CHANGE_BASE_PARAM, EVT_CODE_PARAM, iSeconds, EVT_CODE_PARAM, APP_ID_NULL, out pEvent, null);
                 rwlock.ReleaseWriterLock();
             }
         }
@@ -530,7 +530,7 @@ namespace MasterRemoteConnection
         {
             rwlock.AcquireWriterLock(clTimeOutMilliSeconds);
             tUsrEvt pEvent;
-            long result = SendRemoteMessage(REQ_COMMAND, CMD_GET_PARAM_VAL, BASE_PARAM_CURRENT_APP, MASTERREMOTE_NONE, 0, out pEvent, null);
+            long result = SendRemoteMessage(REQ_COMMAND, CMD_GET_PARAM_VAL, BASE_PARAM_CURRENT_APP, MASTERREMOTE_NONE, APP_ID_NULL, out pEvent, null);
             rwlock.ReleaseWriterLock();
             return (int)result;
         }
@@ -618,7 +618,7 @@ namespace MasterRemoteConnection
             rwlock.AcquireWriterLock(clTimeOutMilliSeconds);
             tUsrEvt pEvent;
 
-            long result = SendRemoteMessage(REQ_COMMAND, CMD_START_UPDATE_OS, iInterface, MASTERREMOTE_NONE, 0, out pEvent, null);
+            long result = SendRemoteMessage(REQ_COMMAND, CMD_START_UPDATE_OS, iInterface, MASTERREMOTE_NONE, APP_ID_NULL, out pEvent, null);
 
             rwlock.ReleaseWriterLock();
             return result;
@@ -675,7 +675,7 @@ namespace MasterRemoteConnection
         {
             tUsrEvt pEvent;
 
-            return SendRemoteMessage(REQ_COMMAND, (ushort)Command, Param, MASTERREMOTE_NONE, 0, out pEvent, null);
+            return SendRemoteMessage(REQ_COMMAND, (ushort)Command, Param, MASTERREMOTE_NONE, APP_ID_NULL, out pEvent, null);
         }
 
         public override int SendFile(string LocalFileName, string RemoteFileName)
