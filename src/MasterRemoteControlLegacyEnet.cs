@@ -351,7 +351,7 @@ namespace MasterRemoteConnection
             Byte[] data = new Byte[256];
             Char[] cdata = new Char[256];
             System.Net.IPEndPoint ep = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 10778);
-            System.Net.EndPoint Remote = (System.Net.EndPoint)ep;
+            System.Net.EndPoint Remote = ep;
 
             System.Net.Sockets.Socket udpServer = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram,
                 System.Net.Sockets.ProtocolType.Udp);
@@ -426,7 +426,7 @@ namespace MasterRemoteConnection
 
         public override int ConnectTo(string ipAddress, int iType)
         {
-            int iResult = (int)(0);
+            int iResult = 0;
 
             rwlock.AcquireWriterLock(clTimeOutMilliSeconds);
             try
@@ -504,14 +504,14 @@ namespace MasterRemoteConnection
                 do
                 {
                     result = RemotePollCmdAck(ref inCmd);
-                    if (result == (int)(MASTERREMOTE_NONE))
+                    if (result == MASTERREMOTE_NONE)
                     {
                         Thread.Sleep(100);
                     }
                     i--;
-                } while (result == (int)(MASTERREMOTE_NONE) && i > 0);
+                } while (result == MASTERREMOTE_NONE && i > 0);
 
-                if (result <= (int)(MASTERREMOTE_NONE))
+                if (result <= MASTERREMOTE_NONE)
                 {
                     bConnected = false;
                     Close();
@@ -720,7 +720,7 @@ namespace MasterRemoteConnection
             tRemoteCmd ackCmd = default(tRemoteCmd);
             tUsrEvt pAck2Event = default(tUsrEvt);
             tUsrEvt paEvent = default(tUsrEvt);
-            long xlAckValue = (long)(REMOTE_ACK_SUCCESS);
+            long xlAckValue = REMOTE_ACK_SUCCESS;
             int iErrorCode;
 
             System.Text.ASCIIEncoding enc = new System.Text.ASCIIEncoding();

@@ -565,13 +565,13 @@ namespace MasterRemoteConnection
 		public override string GetIpAddress()
 		{
 			long ip = QueryToLong("SENSe:BASe:IPaddress?", 0);
-			string addr = "." + ((long)ip & 0xFF);
+			string addr = "." + (ip & 0xFF);
 			ip >>= 8;
-			addr = "." + ((long)ip & 0xFF) + addr;
+			addr = "." + (ip & 0xFF) + addr;
 			ip >>= 8;
-			addr = "." + ((long)ip & 0xFF) + addr;
+			addr = "." + (ip & 0xFF) + addr;
 			ip >>= 8;
-			addr = "" + ((long)ip & 0xFF) + addr;
+			addr = "" + (ip & 0xFF) + addr;
 
 			return addr;
 		}
