@@ -65,9 +65,7 @@ namespace MasterRemoteConnection
 
 		public override int Command(int cmd, long xlValue)
 		{
-			long ret = xlCommand(cmd, xlValue);
-
-			return (int) ret;
+			return (int) xlCommand(cmd, xlValue);
 		}
 
 		public override int	SendCmdPkt(int	usReqType, int	usCmdParam, long xlValue)
@@ -125,9 +123,7 @@ namespace MasterRemoteConnection
 			
 			for (int tries = 0; tries < 5; tries++) {
 				try {
-					byte[] bParam = new byte[iLength + 1];
-					bParam = bArray;
-					strToUnit = System.Text.Encoding.ASCII.GetString(bParam, 0, iLength);
+					strToUnit = System.Text.Encoding.ASCII.GetString(bArray, 0, iLength);
 					cmdString = "LEGacy? 2, " + cmd.ToString() + ", " + strToUnit;
 					cmdString = mbSession.Query(cmdString);
 				} catch (NationalInstruments.VisaNS.VisaException) {
@@ -343,8 +339,7 @@ namespace MasterRemoteConnection
 				} catch (Exception) { return -1; }
 			}
 
-			int ret = Connect(ipAddress, iType, false);
-			return ret;
+			return Connect(ipAddress, iType, false);
 		}
 
 		public override void Disconnect()
@@ -676,8 +671,7 @@ namespace MasterRemoteConnection
 		public override long SetOSLoadReady(int iInterface)
 		{
 			// Goes through the static facade, and iInterface is not used.
-			long ret = MasterRemoteControl.Command (22, 3);
-			return ret;
+			return MasterRemoteControl.Command (22, 3);
 		}
 
 		/*-------------------------------------------------------------------------
