@@ -731,8 +731,8 @@ namespace MasterRemoteConnection
 
             // The event mask packs the application ID in the upper 32 bits and the wanted event
             // code in the lower bits, e.g. app 0 with code 128 gives 128.
-            Int64 apiMode = (Int64)iAppMode << 32;
-            apiMode |= usEventReturnType;
+            Int64 eventMask = (Int64)iAppMode << 32;
+            eventMask |= usEventReturnType;
 
             //P
             //	Event message can cause a hang up.
@@ -743,7 +743,7 @@ namespace MasterRemoteConnection
             aCmd.usCmd = CMD_SET_USR_EVT_MASK;
             // Only the lower 32 bits are sent, so the application ID packed above is dropped from
             // this first mask.
-            aCmd.xlValue = (int)(apiMode);
+            aCmd.xlValue = (int)(eventMask);
 
             if (!bConnected)
             {
@@ -860,10 +860,10 @@ namespace MasterRemoteConnection
 
             xlAckValue = ackCmd.xlValue;
             // Clears the requested event bit again so later traffic does not raise that event.
-            apiMode &= ~usEventReturnType;
+            eventMask &= ~usEventReturnType;
             aCmd.usReqType = REQ_COMMAND;
             aCmd.usCmd = CMD_SET_USR_EVT_MASK;
-            aCmd.xlValue = apiMode;
+            aCmd.xlValue = eventMask;
 
             RemoteSendCmd(ref aCmd);
 
